@@ -40,7 +40,10 @@ namespace TaskCheckSetup
         {
             get
             {
-                return @"N:\installer-backups\TaskCheck";
+                // The N: drive is used where it is mapped. Elsewhere the backups stay in LocalAppData.
+                string networkRoot = @"N:\installer-backups\TaskCheck";
+                if (Directory.Exists(Path.GetPathRoot(networkRoot))) return networkRoot;
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Publisher, "installer-backups", AppName);
             }
         }
 

@@ -11,7 +11,7 @@ folder=/mnt/taskcheck-drive
 if ! mountpoint -q "$folder"; then
   if [ ! -f "$image" ]; then
     truncate -s 256M "$image"
-    mkfs.ext4 -q -I 128 "$image"
+    mkfs.ext4 -q -I 128 "$image" >&2
   fi
   mkdir -p "$folder"
   mount -o loop "$image" "$folder"

@@ -23,7 +23,7 @@ namespace TaskCheckSetup.Tests
         public string LegacyDir { get { return Path.Combine(Home, ".local", "share", "ZensatraSoftware", "TaskCheck"); } }
         public string StartMenuDir { get { return Path.Combine(Home, ".config", "Microsoft", "Windows", "Start Menu", "Programs", "ZensatraSoftware", "TaskCheck"); } }
         public string WorkDir { get { return Path.Combine(Home, "ZensatraSoftware", "TaskCheck"); } }
-        public string BackupRoot { get { return Path.Combine(Home, @"N:\installer-backups\TaskCheck"); } }
+        public string BackupRoot { get { return Path.Combine(Home, ".local", "share", "ZensatraSoftware", "installer-backups", "TaskCheck"); } }
         public string UninstallKey { get { return Path.Combine(Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", "taskcheck"); } }
 
         public Process Start(params string[] args)
