@@ -64,9 +64,9 @@ namespace TaskCheckSetup
         {
             get
             {
-                foreach (string marker in new[] { InstallDir, LegacyStateDir })
+                foreach (string markerDir in new[] { InstallDir, LegacyStateDir })
                 {
-                    string markerPath = Path.Combine(marker, HomeFile);
+                    string markerPath = Path.Combine(markerDir, HomeFile);
                     try
                     {
                         if (File.Exists(markerPath))
